@@ -329,7 +329,7 @@ namespace AlbumMaker
 				adFileLength = new double[iTrackCount];
 				adFileStart = new double[iTrackCount];
 				strTracks = new string[iTrackCount];
-				for (int i = 0 ; i < iTrackCount ; i ++)
+				for (int i = 0 ; i < strTracks.Length ; i ++)
 				{
 					
 					iDifference = iFileNameSpace;//maximum filename space
@@ -432,13 +432,13 @@ namespace AlbumMaker
 							MessageBox.Show("Unable to create path:\n"+undest_root+"\nplease enter a legal path that is not read-only and try again" , "Path Error",MessageBoxButtons.OK ,MessageBoxIcon.Error );
 							return strTracks;
 						}
-						mediaFileName = undest_root+"\\"+strTracks[t];
+						mediaFileName = undest_root+Path.DirectorySeparatorChar+strTracks[t];
 						// Names that resolve outside the destination are retried by file name
 						// alone; if that still escapes, the track's bytes are skipped so the next
 						// track stays aligned.
 						if (!IsInsideFolder(undest_root, mediaFileName))
 						{
-							mediaFileName = undest_root+"\\"+Path.GetFileName(strTracks[t]);
+							mediaFileName = undest_root+Path.DirectorySeparatorChar+Path.GetFileName(strTracks[t]);
 							if (!IsInsideFolder(undest_root, mediaFileName))
 							{
 								binReader.BaseStream.Seek(iFileLength, SeekOrigin.Current);
