@@ -67,6 +67,12 @@ namespace AlbumMaker.Tests
 			Assert.False(bAbort);
 
 			button.Text = "Stop";
+			reader.read_Album(album, folder, true, ref bAbort, true, null, button, null, null);
+			Assert.True(File.Exists(album));
+			string skipped = Albums.Write(Path.Combine(dir, "b.alb"), Albums.Default, "One.mp3", "..");
+			reader.read_Album(skipped, folder, false, ref bAbort, true, null, button, null, null);
+			Assert.True(File.Exists(skipped));
+
 			reader.read_Album(album, folder, false, ref bAbort, true, null, button, null, null);
 			Assert.False(File.Exists(album));
 			Assert.True(bAbort);
@@ -119,10 +125,13 @@ namespace AlbumMaker.Tests
 			{
 				stream.Position = 4184 + 12 + 501;
 				stream.WriteByte((byte)'x');
+				stream.Position = 4184 + 12 + 2 * 501 + 17;
+				stream.WriteByte((byte)'x');
 			}
 			string folder = Path.Combine(dir, "out");
-			Assert.Equal(new[] { "One.mp3", null, "Three.mp3" }, Read(album, false, folder));
+			Assert.Equal(new[] { "One.mp3", null, null }, Read(album, false, folder, button: new Button { Text = "Stop" }, bDelete: true));
 			Assert.True(reader.bError);
+			Assert.True(File.Exists(album));
 			Assert.Equal(4184 + 12 + 3 * 501, reader.lTracksStart);
 			Assert.False(Directory.Exists(folder));
 

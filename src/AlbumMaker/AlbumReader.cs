@@ -399,10 +399,10 @@ namespace AlbumMaker
 						strMediaName = null;
 						#endregion
 					}
-					catch (System.FormatException ex)
+					catch (System.Exception ex)
 					{
-						// A bad entry zeroes the count, so no track is extracted, but the loop
-						// still reads the remaining entries.
+						// A bad entry (bad number or missing field) zeroes the count, so no track
+						// is extracted, but the loop still reads the remaining entries.
 						iTrackCount = 0;
 						bError = true;
 					}
@@ -412,6 +412,7 @@ namespace AlbumMaker
 				// Track data begins right after the table; tracks follow each other in table
 				// order, so each one is read sequentially.
 				lTracksStart = binReader.BaseStream.Position;
+				bool bSkipped = false;
 				if (!bPreview)
 				{
 					for (int t = 0; t < iTrackCount; t ++)
@@ -430,6 +431,8 @@ namespace AlbumMaker
 						catch (Exception ex)
 						{
 							MessageBox.Show("Unable to create path:\n"+undest_root+"\nplease enter a legal path that is not read-only and try again" , "Path Error",MessageBoxButtons.OK ,MessageBoxIcon.Error );
+							fstmRead.Close();
+							binReader.Close();
 							return strTracks;
 						}
 						mediaFileName = undest_root+Path.DirectorySeparatorChar+strTracks[t];
@@ -442,9 +445,11 @@ namespace AlbumMaker
 							if (!IsInsideFolder(undest_root, mediaFileName))
 							{
 								binReader.BaseStream.Seek(iFileLength, SeekOrigin.Current);
+								bSkipped = true;
 								continue;
 							}
 						}
+						if (bAbort) break;
 						FileStream fstWrite = new FileStream(mediaFileName, FileMode.Create, FileAccess.Write);
 						BinaryWriter binWriter = new BinaryWriter(fstWrite);
 						
@@ -502,9 +507,9 @@ namespace AlbumMaker
 				binReader = null;
 				if (btnunPack != null)
 				{
-					// Deletes the source only after a full extraction with no abort and while the
-					// button caption is not "Go".
-					if (bDeleteAlbum && !bAbort && btnunPack.Text != strGo)
+					// Deletes the source only after a full extraction (no preview, bad entry, skipped
+					// track or abort) and while the button caption is not "Go".
+					if (bDeleteAlbum && !bPreview && !bError && !bSkipped && !bAbort && btnunPack.Text != strGo)
 					{
 						try
 						{
