@@ -19,7 +19,7 @@ class Program
 		if (args.Length > 1)
 		{
 			reader.read_Album(args[0], args[1], false, ref bAbort, false, null, null, null, null);
-			Console.WriteLine("Unpacked into " + args[1]);
+			Console.WriteLine(reader.bError ? "Bad track table: nothing unpacked" : "Unpacked into " + args[1]);
 		}
 	}
 }
