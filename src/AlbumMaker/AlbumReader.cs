@@ -43,7 +43,7 @@ namespace AlbumMaker
 
         private int iBlank = 0;
 		
-        private string[] iFilterCount = { "default", "MakeitOnev2", "MakeitOnev1", "ALBW2", "ALBW" , "winamp1" , "winamp2" };
+        private string[] strFilters = { "default", "MakeitOnev2", "MakeitOnev1", "ALBW2", "ALBW" , "winamp1" , "winamp2" };
 		
         public long lTracksStart = -1;
 
@@ -57,7 +57,7 @@ namespace AlbumMaker
 #region read_Album
 
 		/// <summary>
-		/// Tries each layout in iFilterCount order until one yields at least one track name; if all
+		/// Tries each layout in strFilters order until one yields at least one track name; if all
 		/// fail, returns an empty array and bError reflects only the last attempt.
 		/// </summary>
 		public string[] read_Album (string unsource_File, string undest_root , bool bPreview , ref bool bAbort , bool bDeleteAlbum , System.Windows.Forms.ProgressBar pbCopy , System.Windows.Forms.Button btnunPack , System.Windows.Forms.ListBox lstunSource, System.Windows.Forms.ProgressBar pbFile)
@@ -69,11 +69,11 @@ namespace AlbumMaker
 				bError = false;
 				// Must run before parsing, as it sets iID3Headtag, iMajorVersion and iBlank which
 				// steer how the header is skipped.
-				update_cboFilters(iFilterCount[iIndex]);
+				update_Filter(strFilters[iIndex]);
 				strFiles = parse_Album(unsource_File, undest_root, bPreview, ref bAbort, bDeleteAlbum, pbCopy , btnunPack , lstunSource , pbFile);
 				// Stops after the last filter even when nothing was found, so the loop cannot run
 				// past the array.
-				if (iIndex == iFilterCount.Length -1  || strFiles.Length > 0) break;
+				if (iIndex == strFilters.Length -1  || strFiles.Length > 0) break;
 				iIndex ++;
 			}
 			return strFiles;
@@ -370,11 +370,11 @@ namespace AlbumMaker
                         int iDecimalPoint = -1;
                         iDecimalPoint = strLength.LastIndexOf(".");
                         int iDecimalPlaces = 0;
-                        string strKill = strLength;
+                        string strDigits = strLength;
                         if (iDecimalPoint != -1)
                         {
                             iDecimalPlaces = strLength.Length - iDecimalPoint - 1;
-                            strKill = strLength.Remove(iDecimalPoint, 1);
+                            strDigits = strLength.Remove(iDecimalPoint, 1);
                         }
                         // Scales the length text to four decimal places by removing the point and
                         // padding, e.g. "12.5" becomes "125000" and "12" becomes "120000".
@@ -383,11 +383,11 @@ namespace AlbumMaker
                             int iNoOfZeros = 4 - iDecimalPlaces;
                             for (int iii = 0; iii < iNoOfZeros; iii++)
                             {
-                                strKill += "0";
+                                strDigits += "0";
                             }
                         }
 
-                        adFileLength[i] = Convert.ToDouble(strKill);
+                        adFileLength[i] = Convert.ToDouble(strDigits);
 						string strStart = data[4].ToString();
 						adFileStart[i] = double.Parse(strStart , System.Globalization.CultureInfo.InvariantCulture);
 						string strMediaName = data[8].ToString();
@@ -539,7 +539,7 @@ namespace AlbumMaker
 		}
 		#endregion
 		#region Change File Format
-		private void update_cboFilters (string _strFilter)
+		private void update_Filter (string _strFilter)
 		{
 			//for one off anomalies
 			string currentstring = _strFilter;

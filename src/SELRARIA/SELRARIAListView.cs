@@ -32,7 +32,7 @@ return 0;
 			get 
 			{
                 // Null when nothing is selected, unlike the index properties which fall back to 0.
-                foreach (ListViewItem index in SelectedItems) return index;
+                foreach (ListViewItem item in SelectedItems) return item;
 				return null;
 			}
 		}
