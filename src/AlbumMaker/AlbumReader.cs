@@ -13,9 +13,7 @@ namespace AlbumMaker
 		private byte byte0, byte1, byte2, byte3, byte4, byte5, byte6;
 		private char[] chrFileBuffer;
 		private string strGo = "Go";
-        private int iMy = 0;
-		public string[] strbitrates = "96,112,128,160,192,224,256,320".Split(Convert.ToChar(","));
-		private const int iID3Head = 0;
+		public string[] strbitrates = "96,112,128,160,192,224,256,320".Split(',');
 
         private const int iFileCount = 12;
 
@@ -29,7 +27,7 @@ namespace AlbumMaker
 
         private const double dByteLimit = 1000;
 
-		private string[] strReadbitrates = "112,128,144,160,176,192,208,224".Split(Convert.ToChar(","));
+		private string[] strReadbitrates = "112,128,144,160,176,192,208,224".Split(',');
 
 		private int iReadBitrate;
 		
@@ -86,7 +84,6 @@ namespace AlbumMaker
 			// With iID3Headtag 0 this is -1, which selects the seek path below; a fixed header
 			// size skips exactly iID3Headtag - 1 bytes instead.
 			int iDifference = iID3Headtag -1;
-			string unsource_FileOriginal = unsource_File; 
 			String mediaFileName;
 			string str7Bit = "";
 			
@@ -105,12 +102,11 @@ namespace AlbumMaker
 				
 				//force to 10
 				iDifference = iBlankRepeat;
-				bytBytes = new byte[iDifference];
 				bytBytes = binReader.ReadBytes(iDifference);
 				
 				// getID3v2Length seeks back to 0 and reads 10 bytes, so the stream sits just after
 				// the tag header; subtracting those 10 gives the tag body still to skip.
-				double id3LengthRead = (double)ID3v2Length.getID3v2Length(fstmRead) - iDifference;
+				double id3LengthRead = ID3v2Length.getID3v2Length(fstmRead) - iDifference;
 
 				FileInfo albumInfo = new FileInfo(unsource_File);
 				double albumLength = albumInfo.Length;
@@ -262,14 +258,12 @@ namespace AlbumMaker
 				// reset stream position based on the amount of discovered difference....
 				if (iBlank != 9999)
 				{
-					bytBytes = new byte[iDifference];
 					bytBytes = binReader.ReadBytes(iDifference);
 				}
 			}
 			// to skip over ID3v2 set in File..
 			else
 			{
-				bytBytes = new byte[iDifference];
 				bytBytes = binReader.ReadBytes(iDifference);
 			}
 			#endregion
@@ -277,7 +271,6 @@ namespace AlbumMaker
 			#region Read File Count..
 			// The track count is a 12-byte text field, read as one char per byte.
 			iDifference = iFileCount;//bytes...
-			bytBytes = new byte[iDifference];
 			bytBytes = binReader.ReadBytes(iDifference);
 			str7Bit = "";
 			for (var i = 0; i < bytBytes.Length; i++)
@@ -294,13 +287,13 @@ namespace AlbumMaker
 				bool bDigit = true;
 				for (int i = 0 ; i < str7Bit.Length; i ++)
 				{
-					if (!Char.IsNumber(str7Bit.Trim() , i)) bDigit = false;
+					if (!Char.IsNumber(str7Bit , i)) bDigit = false;
 				}
 				// Accepts only 1 to 5 digits after trimming, so the count is at most 99999 and
 				// Parse cannot overflow.
 				if (bDigit && str7Bit.Length !=0 && str7Bit.Length < 6)
 				{
-					iTrackCount = Int32.Parse(str7Bit.Trim());
+					iTrackCount = Int32.Parse(str7Bit);
 				} else
 				{
 					bFileCountError = true;
@@ -334,7 +327,6 @@ namespace AlbumMaker
 					
 					iDifference = iFileNameSpace;//maximum filename space
 					bytBytes = new byte[iDifference];
-					chrFileBuffer = new char[iDifference];
 					// Each table entry occupies 501 characters; ReadChars decodes with the
 					// reader's default encoding, so this relies on those bytes being single-byte
 					// characters.
@@ -346,8 +338,8 @@ namespace AlbumMaker
                         str7Bit += chrFileBuffer[ii].ToString();
                     }
 					char[] cReplace = new char[2];
-					cReplace[0] = Convert.ToChar("[");
-					cReplace[1] = Convert.ToChar("]");
+					cReplace[0] = '[';
+					cReplace[1] = ']';
 					// Fields are separated by '[' or ']'; length is field 0, start field 4 and
 					// name field 8.
 					string[] data = str7Bit.Split(cReplace);
@@ -367,8 +359,7 @@ namespace AlbumMaker
                         string strLength = data[0];
 
                         //ensure four zeros will be added
-                        int iDecimalPoint = -1;
-                        iDecimalPoint = strLength.LastIndexOf(".");
+                        int iDecimalPoint = strLength.LastIndexOf(".");
                         int iDecimalPlaces = 0;
                         string strDigits = strLength;
                         if (iDecimalPoint != -1)
@@ -388,15 +379,8 @@ namespace AlbumMaker
                         }
 
                         adFileLength[i] = Convert.ToDouble(strDigits);
-						string strStart = data[4].ToString();
-						adFileStart[i] = double.Parse(strStart , System.Globalization.CultureInfo.InvariantCulture);
-						string strMediaName = data[8].ToString();
-						strMediaName = strMediaName.Trim();
-						strTracks[i] = strMediaName;
-						
-						bytBytes = null;
-						strStart = null;
-						strMediaName = null;
+						adFileStart[i] = double.Parse(data[4] , System.Globalization.CultureInfo.InvariantCulture);
+						strTracks[i] = data[8].Trim();
 						#endregion
 					}
 					catch (System.Exception ex)
@@ -419,10 +403,8 @@ namespace AlbumMaker
 					{
 						if (lstunSource != null) lstunSource.SelectedIndex = t;
 					
-						int iFileLength = 0;
-						int iRemain = 0;
-						iFileLength = Convert.ToInt32(adFileLength[t]);
-						iRemain = iFileLength;
+						int iFileLength = Convert.ToInt32(adFileLength[t]);
+						int iRemain = iFileLength;
 	
 						try
 						{
@@ -467,7 +449,6 @@ namespace AlbumMaker
 							// The last chunk is shortened so exactly the track's length is read,
 							// leaving the stream at the next track.
 							if (iDifference > iRemain) iDifference = iRemain;
-							bytBytes = new byte[iDifference];
 							bytBytes = binReader.ReadBytes(iDifference);
 							try
 							{
@@ -513,11 +494,11 @@ namespace AlbumMaker
 					{
 						try
 						{
-							File.Delete(unsource_FileOriginal);
+							File.Delete(unsource_File);
 						}
 						catch (System.Exception ex)
 						{
-							MessageBox.Show("Unable to delete:\n"+unsource_FileOriginal , "File Delete Error");
+							MessageBox.Show("Unable to delete:\n"+unsource_File , "File Delete Error");
 						}
 						bAbort = true;
 					}
@@ -541,13 +522,11 @@ namespace AlbumMaker
 		#region Change File Format
 		private void update_Filter (string _strFilter)
 		{
-			//for one off anomalies
-			string currentstring = _strFilter;
 			// Cleared each time so a seek mode from a previous layout does not carry over.
 			iBlank = 0;
 			
 			#region cbo File Type Change
-			switch(currentstring)
+			switch(_strFilter)
 			{
 				case "default":
 				{
